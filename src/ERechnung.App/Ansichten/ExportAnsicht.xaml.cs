@@ -1,0 +1,6 @@
+namespace ERechnung.App.Ansichten;
+
+public partial class ExportAnsicht : System.Windows.Controls.UserControl
+{
+    public ExportAnsicht() => InitializeComponent();
+}
