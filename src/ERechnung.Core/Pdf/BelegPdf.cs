@@ -3,6 +3,9 @@ using ERechnung.Core.Model;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.UniversalAccessibility;
+using PdfSharp.UniversalAccessibility.Drawing;
 
 namespace ERechnung.Export.Pdf;
 
@@ -53,21 +56,26 @@ public static class BelegPdf
             y = 50;
             if (briefkopf == Briefkopf.Vollstaendig)
             {
-                g.DrawString(f.Name, gross, XBrushes.Black, 50, y + 10);
-                g.DrawString($"{f.Strasse} · {f.Plz} {f.Ort} · {f.Telefon} · {f.Email}", normal, XBrushes.Black, 50, y + 28);
-                g.DrawString($"{f.Bank} · IBAN {f.Iban} · BIC {f.Bic} · USt-IdNr. {f.UstId} · St.-Nr. {f.Steuernummer}",
-                    new XFont("Arial", 8), XBrushes.Black, 50, 810);
+                Schreiben(f.Name, gross, 50, y + 10);
+                Schreiben($"{f.Strasse} · {f.Plz} {f.Ort} · {f.Telefon} · {f.Email}", normal, 50, y + 28);
+                Schreiben($"{f.Bank} · IBAN {f.Iban} · BIC {f.Bic} · USt-IdNr. {f.UstId} · St.-Nr. {f.Steuernummer}", new XFont("Arial", 8), 50, 810);
             }
             y = 150;
         }
-        void Text(string s, XFont schrift, double x, bool rechts = false)
+        // PDF/A mit PDFsharp verlangt Text in der Dokumentstruktur.
+        void Schreiben(string s, XFont schrift, double x, double hoehe, bool rechts = false) =>
+            g.DrawString(s, schrift, XBrushes.Black, x, hoehe, rechts ? XStringFormats.BaseLineRight : XStringFormats.BaseLineLeft, PdfBlockLevelElementTag.Paragraph);
+        void Text(string s, XFont schrift, double x, bool rechts = false) => Schreiben(s, schrift, x, y, rechts);
+        void Linie(double von)
         {
-            if (rechts) g.DrawString(s, schrift, XBrushes.Black, new XRect(x - 150, y - 10, 150, 14), XStringFormats.TopRight);
-            else g.DrawString(s, schrift, XBrushes.Black, x, y);
+            var struktur = UAManager.ForDocument(doc).StructureBuilder;
+            struktur.BeginArtifact();
+            g.DrawLine(XPens.Black, von, y, 545, y);
+            struktur.End();
         }
         Seite();
         if (briefkopf == Briefkopf.Vollstaendig)
-            g.DrawString($"{f.Name} · {f.Strasse} · {f.Plz} {f.Ort}", new XFont("Arial", 7), XBrushes.Black, 50, y - 12);
+            Schreiben($"{f.Name} · {f.Strasse} · {f.Plz} {f.Ort}", new XFont("Arial", 7), 50, y - 12);
         foreach (var zeile in new[] { k?.Firmenname, k is null ? b.Kunde : $"{k.Vorname} {k.Nachname}".Trim(), k?.Strasse, $"{k?.Plz} {k?.Ort}".Trim() })
             if (!string.IsNullOrWhiteSpace(zeile)) { Text(zeile, normal, 50); y += 14; }
         y = Math.Max(y, 260);
@@ -78,8 +86,8 @@ public static class BelegPdf
         void Kopf()
         {
             Text("Bezeichnung", fett, 50); Text("Menge", fett, 340, true); Text("Einheit", fett, 350);
-            Text("Einzelpreis", fett, 470, true); Text("USt", fett, 500, true); Text("Gesamt", fett, 545, true);
-            y += 4; g.DrawLine(XPens.Black, 50, y, 545, y); y += 14;
+            Text("Einzelpreis", fett, 450, true); Text("USt", fett, 488, true); Text("Gesamt", fett, 545, true);
+            y += 4; Linie(50); y += 14;
         }
         Kopf();
         foreach (var pos in b.Positionen)
@@ -87,12 +95,12 @@ public static class BelegPdf
             if (y > 760) { Seite(); Kopf(); }
             Text(pos.Bezeichnung.Length > 50 ? pos.Bezeichnung[..50] + "…" : pos.Bezeichnung, normal, 50);
             Text(pos.Menge.ToString("0.###", De), normal, 340, true); Text(pos.Einheit, normal, 350);
-            Text(Euro(pos.Einzelpreis), normal, 470, true); Text($"{pos.Steuersatz:0.##} %", normal, 500, true);
+            Text(Euro(pos.Einzelpreis), normal, 450, true); Text($"{pos.Steuersatz:0.##} %", normal, 488, true);
             Text(Euro(pos.Netto), normal, 545, true);
             y += 14;
         }
         if (y > 700) Seite();
-        g.DrawLine(XPens.Black, 300, y, 545, y); y += 14;
+        Linie(300); y += 14;
         Text("Summe netto", normal, 300); Text(Euro(b.SummeNetto), normal, 545, true); y += 14;
         foreach (var s in b.Steuern)
         {
@@ -102,10 +110,23 @@ public static class BelegPdf
         if (b.Art == Belegart.Rechnung)
             Text($"Zahlbar ohne Abzug bis {b.Datum.AddDays(b.Zahlungsziel):dd.MM.yyyy} auf das unten genannte Konto.", normal, 50);
         g.Dispose();
-        if (xml is not null) doc.AddEmbeddedFile("xrechnung.xml", new MemoryStream(xml));
+        if (xml is not null)
+        {
+            doc.AddEmbeddedFile("xrechnung.xml", new MemoryStream(xml));
+            // PDF/A-3: die Datei als zugehörige Datei (AF) der Rechnung kennzeichnen.
+            var namen = doc.Internals.Catalog.Elements.GetDictionary("/Names")!.Elements.GetDictionary("/EmbeddedFiles")!.Elements.GetArray("/Names")!;
+            var datei = (PdfReference)namen.Elements[1];
+            ((PdfDictionary)datei.Value).Elements["/AFRelationship"] = new PdfName("/Alternative");
+            doc.Internals.Catalog.Elements["/AF"] = new PdfArray(doc, datei);
+        }
         using var ziel = new MemoryStream();
         doc.Save(ziel, false);
-        return ziel.ToArray();
+        // PDFsharp kennzeichnet PDF/A-1; mit eingebetteter Datei ist es PDF/A-3 (gleiche Länge, Querverweise bleiben gültig).
+        var bytes = ziel.ToArray();
+        var teil = System.Text.Encoding.ASCII.GetBytes("<pdfaid:part>1<");
+        var stelle = bytes.AsSpan().IndexOf(teil);
+        if (xml is not null && stelle >= 0) bytes[stelle + teil.Length - 2] = (byte)'3';
+        return bytes;
     }
 
     private static string Euro(decimal betrag) => betrag.ToString("#,##0.00", De) + " €";
