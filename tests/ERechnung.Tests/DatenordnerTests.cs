@@ -27,6 +27,7 @@ public class DatenordnerTests
         Assert.Single(await wieder.BelegeAsync(new()));
         Assert.Equal(3, (await wieder.ListeAsync<Steuersatz>()).Count);
         Assert.Contains(await wieder.ProtokollAsync(new(null, null, "angelegt", 10)), p => p.Benutzer == "anna" && p.Entitaet == "Beleg");
+        Directory.Delete(ordner, true);
     }
 
     [Theory]

@@ -35,7 +35,7 @@ public class VersandTests : IDisposable
             var datei = Assert.Single(Directory.GetFiles(Path.Combine(post, "new")));
             var nachricht = MimeMessage.Load(datei);
             Assert.Equal("alpha@kunde.test", nachricht.To.Mailboxes.Single().Address);
-            Assert.Equal([fest.Nummer + ".pdf", fest.Nummer + ".xml"], nachricht.Attachments.Select(a => a.ContentDisposition.FileName));
+            Assert.Equal([fest.Nummer + ".pdf", fest.Nummer + ".xml"], nachricht.Attachments.Select(a => a.ContentDisposition!.FileName));
             var beleg = await _o.Daten.BelegLadenAsync(fest.Id);
             Assert.Equal(Belegstatus.Versendet, beleg.Status);
             Assert.NotNull(beleg.VersendetAm);

@@ -14,6 +14,8 @@ public static class XRechnung
 
     public static byte[] Erzeugen(Beleg b, Kunde? k, Firma f)
     {
+        // Eine Storno-Rechnung (381) trägt positive Beträge.
+        if (b.Art == Belegart.Storno) b = b with { Positionen = b.Positionen.Select(p => p with { Menge = -p.Menge }).ToList() };
         static string Betrag(decimal d) => d.ToString("0.00", CultureInfo.InvariantCulture);
         static XElement Datum(XName name, DateOnly d) =>
             new(name, new XElement(Udt + "DateTimeString", new XAttribute("format", "102"), d.ToString("yyyyMMdd")));
