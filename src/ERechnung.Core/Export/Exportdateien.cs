@@ -15,8 +15,6 @@ public static class Exportdateien
 {
     private static readonly CultureInfo De = CultureInfo.GetCultureInfo("de-DE");
 
-    static Exportdateien() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-
     public static string Erloeskonto(Firma f, decimal satz)
     {
         var konto = (f.Kontenrahmen, satz) switch
@@ -62,9 +60,9 @@ public static class Exportdateien
         return mitPdf && x.Pdf is null ? "Die archivierte PDF fehlt." : null;
     }
 
-    public static Exportergebnis Erzeugen(Exportauftrag a, IReadOnlyList<Exportbeleg> belege, Firma f, Exporteinstellungen e, DateTime jetzt, string benutzer)
+    /// <summary>Die Dateien zu den Belegen, die die Vorschau enthält.</summary>
+    public static Exportergebnis Erzeugen(Exportauftrag a, Exportvorschau vorschau, IReadOnlyList<Exportbeleg> belege, Firma f, Exporteinstellungen e, DateTime jetzt, string benutzer)
     {
-        var vorschau = Vorschau(a, belege, f, e);
         if (vorschau.Allgemein.Count > 0) throw new InvalidOperationException(string.Join("\n", vorschau.Allgemein));
         var fehlerhaft = vorschau.Zeilen.Where(z => z.Fehler).ToList();
         if (fehlerhaft.Count > 0 && !a.FehlerhafteAuslassen)
@@ -95,7 +93,7 @@ public static class Exportdateien
 
     private static string Zahl(decimal d) => d.ToString("0.00", De);
 
-    private static byte[] Ansi(StringBuilder s) => Encoding.GetEncoding(1252).GetBytes(s.ToString());
+    private static byte[] Ansi(StringBuilder s) => CodePagesEncodingProvider.Instance.GetEncoding(1252)!.GetBytes(s.ToString());
 
     private static string Feld(string? s) => "\"" + (s ?? "").Replace("\"", "\"\"").ReplaceLineEndings(" ") + "\"";
 

@@ -10,8 +10,6 @@ public static class Csv
 {
     private static readonly char[] Kandidaten = [';', ',', '\t', '|'];
 
-    static Csv() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-
     /// <summary>
     /// Liest CSV-Bytes (UTF-8 mit/ohne BOM, sonst Windows-1252). Zeilennummern zählen die Datensätze der Datei ab 1.
     /// Mit Kopf ist die letzte Zeile vor <paramref name="abZeile"/> die Überschrift.
@@ -50,7 +48,7 @@ public static class Csv
     {
         if (inhalt.AsSpan().StartsWith(Encoding.UTF8.GetPreamble())) return (Encoding.UTF8.GetString(inhalt, 3, inhalt.Length - 3), "UTF-8 mit BOM");
         try { return (new UTF8Encoding(false, true).GetString(inhalt), "UTF-8"); }
-        catch (DecoderFallbackException) { return (Encoding.GetEncoding(1252).GetString(inhalt), "Windows-1252"); }
+        catch (DecoderFallbackException) { return (CodePagesEncodingProvider.Instance.GetEncoding(1252)!.GetString(inhalt), "Windows-1252"); }
     }
 
     /// <summary>Das Zeichen, das in den ersten Zeilen außerhalb von Anführungszeichen am häufigsten steht.</summary>

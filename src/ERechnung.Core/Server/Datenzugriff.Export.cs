@@ -56,8 +56,8 @@ public sealed partial class Datenzugriff
         var belege = Exportbelege(c, t, auftrag);
         var firma = FirmaLesen();
         var einstellungen = EinstellungenLesen();
-        var ergebnis = Exportdateien.Erzeugen(auftrag, belege, firma, einstellungen, DateTime.Now, Benutzer.Name);
         var vorschau = Exportdateien.Vorschau(auftrag, belege, firma, einstellungen);
+        var ergebnis = Exportdateien.Erzeugen(auftrag, vorschau, belege, firma, einstellungen, DateTime.Now, Benutzer.Name);
         var id = c.ExecuteScalar<long>("""
             INSERT INTO export (Zeitpunkt, Ziel, Von, Bis, Anzahl, Summe, Benutzer) VALUES (@z, @Ziel, @Von, @Bis, @Anzahl, @Summe, @b) RETURNING Id
             """, new { z = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), auftrag.Ziel, auftrag.Von, auftrag.Bis, ergebnis.Anzahl, ergebnis.Summe, b = Benutzer.Name }, t);

@@ -50,7 +50,8 @@ public sealed partial class Datenzugriff
             ("protokoll.csv", "Aenderungsprotokoll", ["Id", "Zeitpunkt", "Benutzer", "Objekt", "ObjektId", "Aktion", "Details"],
                 protokoll.Select(p => new object?[] { p.Id, p.Zeitpunkt, p.Benutzer, p.Entitaet, p.EntitaetId, p.Aktion, p.Details })),
         };
-        var ansi = Encoding.GetEncoding(1252);
+        var firma = FirmaLesen();
+        var ansi = CodePagesEncodingProvider.Instance.GetEncoding(1252)!;
         using var ziel = new MemoryStream();
         using (var zip = new ZipArchive(ziel, ZipArchiveMode.Create, true))
         {
@@ -60,7 +61,7 @@ public sealed partial class Datenzugriff
                 Datei(datei, ansi.GetBytes(string.Join(";", spalten) + "\r\n" + string.Concat(zeilen.Select(z => string.Join(";", z.Select(Feld)) + "\r\n"))));
             var index = new XDocument(new XDocumentType("DataSet", null, "gdpdu-01-09-2004.dtd", null),
                 new XElement("DataSet", new XElement("Version", "1.0"),
-                    new XElement("DataSupplier", new XElement("Name", FirmaLesen().Name), new XElement("Location", FirmaLesen().Ort),
+                    new XElement("DataSupplier", new XElement("Name", firma.Name), new XElement("Location", firma.Ort),
                         new XElement("Comment", $"Datenexport für die Betriebsprüfung {von:dd.MM.yyyy} bis {bis:dd.MM.yyyy}")),
                     new XElement("Media", new XElement("Name", "Datenträger 1"), tabellen.Select(tab => new XElement("Table",
                         new XElement("URL", tab.Datei), new XElement("Name", tab.Name), new XElement("DecimalSymbol", ","), new XElement("DigitGroupingSymbol", "."),

@@ -48,7 +48,6 @@ public sealed partial class Datenzugriff : IDatenzugriff
 
     static Datenzugriff()
     {
-        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         SqlMapper.AddTypeHandler(new DatumHandler());
         SqlMapper.AddTypeHandler(new DezimalHandler());
     }
@@ -108,7 +107,7 @@ public sealed partial class Datenzugriff : IDatenzugriff
         c.Execute("INSERT INTO protokoll (Zeitpunkt, Benutzer, Entitaet, EntitaetId, Aktion, Details) VALUES (@z, @b, @entitaet, @id, @aktion, @details)",
             new { z = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), b = Benutzer.Name, entitaet, id, aktion, details }, t);
 
-    private static string Euro(decimal d) => d.ToString("#,##0.00", CultureInfo.GetCultureInfo("de-DE")) + " €";
+    private static string Euro(decimal d) => BelegPdf.Euro(d);
 
     // ---- Belege ----
 
