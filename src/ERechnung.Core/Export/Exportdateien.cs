@@ -44,7 +44,7 @@ public static class Exportdateien
             var enthalten = grund is null && (!x.BereitsExportiert || a.BereitsExportierteEinbeziehen);
             return new Exportzeile(x.Beleg.Id, x.Beleg.Nummer!, x.Beleg.Datum, x.Beleg.Kunde, x.Beleg.SummeBrutto, enthalten, grund is not null, grund, x.BereitsExportiert);
         }).ToList();
-        var enthaltene = belege.Where(x => zeilen.Single(z => z.BelegId == x.Beleg.Id).Enthalten);
+        var enthaltene = belege.Zip(zeilen).Where(x => x.Second.Enthalten).Select(x => x.First);
         var summen = enthaltene.SelectMany(x => x.Beleg.Steuern).GroupBy(s => s.Satz).OrderByDescending(g => g.Key)
             .Select(g => new Exportsumme(Erloeskonto(f, g.Key), g.Key, g.Sum(s => s.Netto), g.Sum(s => s.Steuer), g.Sum(s => s.Netto + s.Steuer))).ToList();
         return new Exportvorschau(zeilen, summen, allgemein);
@@ -68,7 +68,7 @@ public static class Exportdateien
         if (fehlerhaft.Count > 0 && !a.FehlerhafteAuslassen)
             throw new InvalidOperationException("Fehlerhafte Belege:\n" + string.Join("\n", fehlerhaft.Select(z => $"{z.Nummer}: {z.Fehlertext}")) +
                                                 "\n\nBitte korrigieren oder „Fehlerhafte auslassen“ wählen.");
-        var enthalten = belege.Where(x => vorschau.Zeilen.Single(z => z.BelegId == x.Beleg.Id).Enthalten).ToList();
+        var enthalten = belege.Zip(vorschau.Zeilen).Where(x => x.Second.Enthalten).Select(x => x.First).ToList();
         if (enthalten.Count == 0) throw new InvalidOperationException("Im Zeitraum gibt es keine Belege für diesen Export.");
         var zeitraum = $"{a.Von:yyyy-MM-dd}_bis_{a.Bis:yyyy-MM-dd}";
         IReadOnlyList<(string, byte[])> dateien = a.Ziel switch

@@ -38,11 +38,12 @@ public sealed partial class Datenzugriff
     {
         var exportiert = c.Query<int>("SELECT BelegId FROM export_beleg WHERE Ziel = @Ziel", a, t).ToHashSet();
         var kunden = c.Query<Kunde>("SELECT * FROM kunde", transaction: t).ToDictionary(k => k.Id);
+        var pdfs = c.Query<(int Id, string Datei)>("SELECT Id, PdfDatei FROM beleg WHERE PdfDatei IS NOT NULL", transaction: t).ToDictionary(x => x.Id, x => x.Datei);
         return Belege(c, t, "WHERE b.Nummer IS NOT NULL AND b.Art IN (@r, @s) AND b.Datum BETWEEN @Von AND @Bis ORDER BY b.Datum, b.Nummer",
                 new { r = Belegart.Rechnung, s = Belegart.Storno, a.Von, a.Bis })
             .Select(b =>
             {
-                var pdf = Path.Combine(_ordner, "Archiv", Satz(c, t, b.Id).PdfDatei!);
+                var pdf = Path.Combine(_ordner, "Archiv", pdfs[b.Id]);
                 return new Exportbeleg(b, b.KundeId is { } id ? kunden.GetValueOrDefault(id) : null,
                     File.Exists(pdf) ? File.ReadAllBytes(pdf) : null, exportiert.Contains(b.Id));
             }).ToList();
