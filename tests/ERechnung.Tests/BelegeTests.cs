@@ -1,4 +1,5 @@
 using ERechnung.Anwendung;
+using ERechnung.Core.Export;
 using ERechnung.Core.Model;
 
 namespace ERechnung.Tests;
@@ -72,12 +73,24 @@ public class BelegeTests : IDisposable
 
         Assert.Null(neu.Nummer);
         Assert.Equal(fest.Positionen, neu.Positionen);
-        Assert.Equal(Belegstatus.Storniert, (await _o.Daten.BelegLadenAsync(fest.Id)).Status);
+        Assert.Equal(0m, (await _o.Daten.BelegeAsync(new() { Status = Belegstatus.Storniert })).Single().Offen);
         var storno = (await _o.Daten.BelegeAsync(new() { Art = Belegart.Storno })).Single();
         Assert.True(storno.IstFestgeschrieben);
         Assert.Equal(-fest.SummeBrutto, storno.SummeBrutto);
         Assert.Equal(fest.Id, (await _o.Daten.BelegLadenAsync(storno.Id)).BezugId);
         await Assert.ThrowsAsync<InvalidOperationException>(() => _o.Daten.NeuBearbeitenAsync(fest.Id));
+    }
+
+    [Fact]
+    public async Task NeuBearbeitenEinesAngebotsOhneStornobeleg()
+    {
+        var fest = await _o.Daten.FestschreibenAsync((await _o.EntwurfAsync(Belegart.Angebot)).Id);
+        var neu = await _o.Daten.NeuBearbeitenAsync(fest.Id);
+        Assert.Equal((Belegart.Angebot, fest.Id), (neu.Art, neu.BezugId));
+        Assert.Equal(Belegstatus.Storniert, (await _o.Daten.BelegLadenAsync(fest.Id)).Status);
+        Assert.Empty(await _o.Daten.BelegeAsync(new() { Art = Belegart.Storno }));
+        var heute = DateOnly.FromDateTime(DateTime.Today);
+        Assert.Empty((await _o.Daten.ExportVorschauAsync(new Exportauftrag(Exportziel.Csv, heute, heute))).Zeilen);
     }
 
     [Fact]

@@ -69,6 +69,12 @@ public class ExportTests : IDisposable
         var zeile = Assert.Single(buchungen).Elements().ToDictionary(e => e.Name.LocalName, e => e.Value);
         Assert.Equal(("291.50", belege[0].Nummer, "false"), (zeile["amount"], zeile["bookingText"], zeile["paymentOrder"]));
         Assert.False(zeile.ContainsKey("accountNo"));
+
+        await _o.Daten.NeuBearbeitenAsync(belege[0].Id);
+        var heute = DateOnly.FromDateTime(DateTime.Today);
+        using var stornoZip = new ZipArchive(new MemoryStream(Assert.Single((await _o.Daten.ExportierenAsync(new Exportauftrag(Exportziel.DatevOnline, heute, heute))).Dateien).Inhalt));
+        var storno = XDocument.Load(stornoZip.Entries.Single(e => e.Name.StartsWith("Belegsatzdaten_ST")).Open()).Descendants().Single(e => e.Name.LocalName == "tax");
+        Assert.Equal(("19.00", "19.00"), (zeile["tax"], storno.Value));
     }
 
     [Fact]

@@ -21,7 +21,8 @@ public static class Belegaktionen
             await Meldung.SicherAsync(async () => await haupt.OeffnenAsync(new BelegEditorViewModel(haupt, await haupt.Daten.BelegLadenAsync(z.Id))));
             return false;
         }
-        if (!Meldung.Frage($"{Anzeige.Text(z.Art)} {z.Nummer} wird durch einen Storno-Beleg aufgehoben, und eine Kopie öffnet sich als neuer Entwurf. Fortfahren?"))
+        var aufgehoben = z.Art == Belegart.Rechnung ? "wird durch einen Storno-Beleg aufgehoben" : "wird auf storniert gesetzt";
+        if (!Meldung.Frage($"{Anzeige.Text(z.Art)} {z.Nummer} {aufgehoben}, und eine Kopie öffnet sich als neuer Entwurf. Fortfahren?"))
             return false;
         var ok = await Meldung.SicherAsync(async () =>
         {

@@ -172,7 +172,7 @@ public static class Exportdateien
             {
                 var name = Festschreibung.Dateiname(x.Beleg.Nummer!);
                 var zeilen = e.Zeilenbildung == Zeilenbildung.JeBeleg
-                    ? [new Steuerbetrag(x.Beleg.Steuern.MaxBy(s => s.Netto)!.Satz, x.Beleg.SummeNetto, x.Beleg.SummeBrutto - x.Beleg.SummeNetto)]
+                    ? [new Steuerbetrag(x.Beleg.Steuern.MaxBy(s => Math.Abs(s.Netto))!.Satz, x.Beleg.SummeNetto, x.Beleg.SummeBrutto - x.Beleg.SummeNetto)]
                     : x.Beleg.Steuern;
                 var ledger = new XDocument(new XDeclaration("1.0", "utf-8", null), new XElement(Led + "LedgerImport",
                     new XAttribute(XNamespace.Xmlns + "xsi", Xsi), new XAttribute("version", "060"), new XAttribute("generator_info", "ERechnung"), new XAttribute("generating_system", "ERechnung"),

@@ -163,7 +163,7 @@ public sealed partial class Datenzugriff : IDatenzugriff
             .GroupBy(z => z.BelegId).ToDictionary(g => g.Key, g => g.Sum(z => z.Betrag + z.Skonto));
 
     private static Belegzeile Zeile(Beleg b, decimal bezahlt) => new(b.Id, b.Art, b.Nummer, b.Datum, b.Kunde, b.Projekt, b.Status,
-        b.IstFestgeschrieben, b.SummeNetto, b.SummeBrutto, b.Zahlbetrag, bezahlt, Math.Max(0, b.Zahlbetrag - bezahlt));
+        b.IstFestgeschrieben, b.SummeNetto, b.SummeBrutto, b.Zahlbetrag, bezahlt, b.Status == Belegstatus.Storniert ? 0 : Math.Max(0, b.Zahlbetrag - bezahlt));
 
     public Task<IReadOnlyList<Belegzeile>> BelegeAsync(Belegfilter filter) => Lauf<IReadOnlyList<Belegzeile>>((c, t) =>
     {
@@ -236,13 +236,16 @@ public sealed partial class Datenzugriff : IDatenzugriff
         if (!b.IstFestgeschrieben) return b;
         if (b.Status == Belegstatus.Storniert || b.Art == Belegart.Storno)
             throw new InvalidOperationException($"{BelegPdf.Titel(b.Art)} {b.Nummer} ist bereits storniert bzw. selbst ein Storno.");
-        var storno = Anlegen(c, t, b with
+        if (b.Art == Belegart.Rechnung)
         {
-            Art = Belegart.Storno, BezugId = b.Id, IstAbo = false, Datum = DateOnly.FromDateTime(DateTime.Today),
-            Projekt = $"Storno zu {b.Nummer}" + (b.Projekt is { Length: > 0 } p ? $" ({p})" : ""),
-            Positionen = b.Positionen.Select(p => p with { Menge = -p.Menge }).ToList(),
-        }, $"Storno zu {b.Nummer}");
-        Festschreiben(c, t, storno.Id);
+            var storno = Anlegen(c, t, b with
+            {
+                Art = Belegart.Storno, BezugId = b.Id, IstAbo = false, Datum = DateOnly.FromDateTime(DateTime.Today),
+                Projekt = $"Storno zu {b.Nummer}" + (b.Projekt is { Length: > 0 } p ? $" ({p})" : ""),
+                Positionen = b.Positionen.Select(p => p with { Menge = -p.Menge }).ToList(),
+            }, $"Storno zu {b.Nummer}");
+            Festschreiben(c, t, storno.Id);
+        }
         c.Execute("UPDATE beleg SET Status = @s WHERE Id = @id", new { s = Belegstatus.Storniert, id }, t);
         Protokollieren(c, t, "Beleg", id, "storniert", $"{b.Nummer} zur Neubearbeitung storniert");
         return Anlegen(c, t, b with { Datum = DateOnly.FromDateTime(DateTime.Today), BezugId = b.Id }, $"Neubearbeitung von {b.Nummer}");
