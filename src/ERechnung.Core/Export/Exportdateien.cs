@@ -91,11 +91,11 @@ public static class Exportdateien
         _ => $"{x.Beleg.Kunde} {x.Beleg.Nummer}",
     }) is var t && t.Length > 60 ? t[..60] : t;
 
-    private static string Zahl(decimal d) => d.ToString("0.00", De);
+    internal static string Zahl(decimal d) => d.ToString("0.00", De);
 
     private static byte[] Ansi(StringBuilder s) => CodePagesEncodingProvider.Instance.GetEncoding(1252)!.GetBytes(s.ToString());
 
-    private static string Feld(string? s) => "\"" + (s ?? "").Replace("\"", "\"\"").ReplaceLineEndings(" ") + "\"";
+    internal static string Feld(string? s) => "\"" + (s ?? "").Replace("\"", "\"\"").ReplaceLineEndings(" ") + "\"";
 
     private static List<(string, byte[])> CsvListe(List<Exportbeleg> belege, Firma f, string ordner)
     {
@@ -123,7 +123,6 @@ public static class Exportdateien
             Feld(e.Diktatkuerzel), mitStapel ? "1" : "", mitStapel ? "0" : "", mitStapel ? (e.StapelFestschreiben ? "1" : "0") : "", mitStapel ? "\"EUR\"" : "",
             "", "\"\"", "", "", f.Kontenrahmen == Kontenrahmen.SKR03 ? "\"03\"" : "\"04\"", "", "", "\"\"", "\"\"") + "\r\n";
     }
-
 
     public static byte[] Buchungsstapel(Exportauftrag a, List<Exportbeleg> belege, Firma f, Exporteinstellungen e, DateTime jetzt, string benutzer)
     {

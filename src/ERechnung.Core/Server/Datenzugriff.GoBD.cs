@@ -5,6 +5,7 @@ using System.Xml.Linq;
 using Dapper;
 using ERechnung.Anwendung;
 using ERechnung.Core.Model;
+using static ERechnung.Core.Export.Exportdateien;
 
 namespace ERechnung.Server;
 
@@ -36,17 +37,16 @@ public sealed partial class Datenzugriff
             "SELECT * FROM protokoll WHERE Zeitpunkt >= @a AND Zeitpunkt < @e ORDER BY Id",
             new { a = von.ToString("yyyy-MM-dd"), e = bis.AddDays(1).ToString("yyyy-MM-dd") }, t).ToList();
         var de = CultureInfo.GetCultureInfo("de-DE");
-        string B(decimal d) => d.ToString("0.00", de);
         var tabellen = new List<(string Datei, string Name, string[] Spalten, IEnumerable<object?[]> Zeilen)>
         {
             ("belege.csv", "Belege", ["Id", "Belegart", "Belegnummer", "Datum", "KundeId", "Kunde", "Projekt", "Status", "Netto", "Steuer", "Brutto", "BezugId"],
-                belege.Select(b => new object?[] { b.Id, b.Art, b.Nummer, b.Datum.ToString("dd.MM.yyyy"), b.KundeId, b.Kunde, b.Projekt, b.Status, B(b.SummeNetto), B(b.SummeBrutto - b.SummeNetto), B(b.SummeBrutto), b.BezugId })),
+                belege.Select(b => new object?[] { b.Id, b.Art, b.Nummer, b.Datum.ToString("dd.MM.yyyy"), b.KundeId, b.Kunde, b.Projekt, b.Status, Zahl(b.SummeNetto), Zahl(b.SummeBrutto - b.SummeNetto), Zahl(b.SummeBrutto), b.BezugId })),
             ("positionen.csv", "Positionen", ["BelegId", "Belegnummer", "Nr", "Bezeichnung", "Menge", "Einheit", "Einzelpreis", "Steuersatz", "Netto"],
-                belege.SelectMany(b => b.Positionen.Select((p, i) => new object?[] { b.Id, b.Nummer, i + 1, p.Bezeichnung, p.Menge.ToString(de), p.Einheit, B(p.Einzelpreis), B(p.Steuersatz), B(p.Netto) }))),
+                belege.SelectMany(b => b.Positionen.Select((p, i) => new object?[] { b.Id, b.Nummer, i + 1, p.Bezeichnung, p.Menge.ToString(de), p.Einheit, Zahl(p.Einzelpreis), Zahl(p.Steuersatz), Zahl(p.Netto) }))),
             ("kunden.csv", "Kunden", ["Id", "Kundennummer", "Name", "Strasse", "PLZ", "Ort", "Land", "UStIdNr"],
                 kunden.Select(k => new object?[] { k.Id, k.Kundennummer, k.Anzeigename, k.Strasse, k.Plz, k.Ort, k.Land, k.UstId })),
             ("zahlungen.csv", "Zahlungen", ["Id", "BelegId", "Datum", "Betrag", "Skonto", "Art", "Bemerkung", "Storniert"],
-                zahlungen.Select(z => new object?[] { z.Id, z.BelegId, DateOnly.Parse(z.Datum, CultureInfo.InvariantCulture).ToString("dd.MM.yyyy"), B(z.Betrag), B(z.Skonto), z.Art, z.Bemerkung, z.Storniert ? "ja" : "nein" })),
+                zahlungen.Select(z => new object?[] { z.Id, z.BelegId, DateOnly.Parse(z.Datum, CultureInfo.InvariantCulture).ToString("dd.MM.yyyy"), Zahl(z.Betrag), Zahl(z.Skonto), z.Art, z.Bemerkung, z.Storniert ? "ja" : "nein" })),
             ("protokoll.csv", "Aenderungsprotokoll", ["Id", "Zeitpunkt", "Benutzer", "Objekt", "ObjektId", "Aktion", "Details"],
                 protokoll.Select(p => new object?[] { p.Id, p.Zeitpunkt, p.Benutzer, p.Entitaet, p.EntitaetId, p.Aktion, p.Details })),
         };
@@ -56,9 +56,8 @@ public sealed partial class Datenzugriff
         using (var zip = new ZipArchive(ziel, ZipArchiveMode.Create, true))
         {
             void Datei(string name, byte[] inhalt) { using var s = zip.CreateEntry(name).Open(); s.Write(inhalt); }
-            static string Feld(object? w) => "\"" + Convert.ToString(w, CultureInfo.InvariantCulture)?.Replace("\"", "\"\"").ReplaceLineEndings(" ") + "\"";
             foreach (var (datei, _, spalten, zeilen) in tabellen)
-                Datei(datei, ansi.GetBytes(string.Join(";", spalten) + "\r\n" + string.Concat(zeilen.Select(z => string.Join(";", z.Select(Feld)) + "\r\n"))));
+                Datei(datei, ansi.GetBytes(string.Join(";", spalten) + "\r\n" + string.Concat(zeilen.Select(z => string.Join(";", z.Select(w => Feld(Convert.ToString(w, CultureInfo.InvariantCulture)))) + "\r\n"))));
             var index = new XDocument(new XDocumentType("DataSet", null, "gdpdu-01-09-2004.dtd", null),
                 new XElement("DataSet", new XElement("Version", "1.0"),
                     new XElement("DataSupplier", new XElement("Name", firma.Name), new XElement("Location", firma.Ort),

@@ -391,15 +391,15 @@ public sealed partial class Datenzugriff : IDatenzugriff
 
     public Task ZahlungStornierenAsync(int zahlungId, string grund) => Lauf((c, t) =>
     {
-        var z = (BelegId: c.ExecuteScalar<int>("SELECT BelegId FROM zahlung WHERE Id = @zahlungId", new { zahlungId }, t),
-            Zahlung: c.QuerySingle<Zahlung>("SELECT * FROM zahlung WHERE Id = @zahlungId", new { zahlungId }, t));
-        if (z.Zahlung.Storniert) throw new InvalidOperationException("Diese Buchung ist bereits storniert.");
+        var z = c.QuerySingle<Zahlung>("SELECT * FROM zahlung WHERE Id = @zahlungId", new { zahlungId }, t);
+        if (z.Storniert) throw new InvalidOperationException("Diese Buchung ist bereits storniert.");
         c.Execute("UPDATE zahlung SET Storniert = 1, StornoGrund = @grund WHERE Id = @zahlungId", new { grund, zahlungId }, t);
         var id = c.ExecuteScalar<long>("""
-            INSERT INTO zahlung (BelegId, Datum, Betrag, Skonto, Art, Bemerkung, Storniert, StornoGrund) VALUES (@BelegId, @Datum, @Betrag, @Skonto, @Art, @Bemerkung, 1, @grund) RETURNING Id
-            """, new { z.BelegId, Datum = DateOnly.FromDateTime(DateTime.Today), Betrag = -z.Zahlung.Betrag, Skonto = -z.Zahlung.Skonto, z.Zahlung.Art,
-            Bemerkung = $"Storno der Buchung vom {z.Zahlung.Datum:dd.MM.yyyy}", grund }, t);
-        Protokollieren(c, t, "Zahlung", zahlungId, "storniert", $"Gegenbuchung {id} über {Euro(-z.Zahlung.Betrag)}: {grund}");
+            INSERT INTO zahlung (BelegId, Datum, Betrag, Skonto, Art, Bemerkung, Storniert, StornoGrund)
+            SELECT BelegId, @Datum, @Betrag, @Skonto, @Art, @Bemerkung, 1, @grund FROM zahlung WHERE Id = @zahlungId RETURNING Id
+            """, new { zahlungId, Datum = DateOnly.FromDateTime(DateTime.Today), Betrag = -z.Betrag, Skonto = -z.Skonto, z.Art,
+            Bemerkung = $"Storno der Buchung vom {z.Datum:dd.MM.yyyy}", grund }, t);
+        Protokollieren(c, t, "Zahlung", zahlungId, "storniert", $"Gegenbuchung {id} über {Euro(-z.Betrag)}: {grund}");
     });
 
     // ---- Stammdaten und Import ----
