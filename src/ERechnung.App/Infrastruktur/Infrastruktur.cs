@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Windows;
 using ERechnung.Core.Model;
+using ERechnung.Export.Pdf;
 
 namespace ERechnung.App.Infrastruktur;
 
@@ -45,8 +46,6 @@ public static class Meldung
 
 public static class Anzeige
 {
-    private static readonly CultureInfo De = CultureInfo.GetCultureInfo("de-DE");
-
     public static string Text(Belegart art) => art switch
     {
         Belegart.Auftragsbestaetigung => "Auftragsbestätigung",
@@ -56,7 +55,7 @@ public static class Anzeige
 
     public static string Text(Belegstatus status) => status.ToString();
 
-    public static string Euro(decimal betrag) => betrag.ToString("#,##0.00", De) + " €";
+    public static string Euro(decimal betrag) => BelegPdf.Euro(betrag);
 }
 
 public static class Hilfe

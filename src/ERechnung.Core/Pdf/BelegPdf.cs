@@ -129,7 +129,7 @@ public static class BelegPdf
         return bytes;
     }
 
-    internal static string Euro(decimal betrag) => betrag.ToString("#,##0.00", De) + " €";
+    public static string Euro(decimal betrag) => betrag.ToString("#,##0.00", De) + " €";
 
     /// <summary>Bettet die Schriften ein: Arial unter Windows, sonst DejaVu Sans oder Liberation Sans.</summary>
     private sealed class Schriften : IFontResolver
