@@ -511,8 +511,9 @@ public partial class ImportFenster : FluentWindow
             if (!Meldung.Frage($"{fehlerhaft} fehlerhafte Zeilen werden nicht importiert. Die übrigen {uebernahme} Datensätze trotzdem importieren?"))
                 return;
         var quelle = Path.GetFileName(_dateiname);
-        // Anzeigen runs only when SicherAsync returns true, which hides the import button and
-        // locks the options.
+        // The button is disabled while the import runs and enabled again after a failure; Anzeigen
+        // runs only on success, which hides the import button and locks the options.
+        ImportKnopf.IsEnabled = false;
         if (await Meldung.SicherAsync(async () =>
         {
             var ergebnis = _ziel == Importziel.Kunden
@@ -522,6 +523,7 @@ public partial class ImportFenster : FluentWindow
             _ausgefuehrt = true;
             Zusammenfassung.Text = $"Import abgeschlossen: {ergebnis.Neu} neu angelegt, {ergebnis.Aktualisiert} aktualisiert.";
         })) Anzeigen();
+        else ImportKnopf.IsEnabled = true;
     }
 
     private void BerichtSpeichern(object sender, RoutedEventArgs e)
@@ -596,6 +598,7 @@ public partial class ImportFenster : FluentWindow
         ImportKnopf.Visibility = _schritt == 3 && !_ausgefuehrt ? Visibility.Visible : Visibility.Collapsed;
         BerichtKnopf.Visibility = _schritt == 3 ? Visibility.Visible : Visibility.Collapsed;
         DublettenUeberspringen.IsEnabled = DublettenAktualisieren.IsEnabled = LeereWerte.IsEnabled = !_ausgefuehrt;
+        if (_ausgefuehrt) FehlerhafteAuslassen.IsEnabled = false;
     }
 }
 
