@@ -82,7 +82,7 @@ public partial class BelegeViewModel : ObservableObject, ISeite
     partial void OnAuswahlChanged(Belegzeile? value) => OnPropertyChanged(nameof(IstAngebot));
     /// <summary>
     /// The reload task is discarded, so the setter returns at once. Changing several filters in a
-    /// row starts one reload per change.
+    /// row starts one reload per change; only the latest one fills the list.
     /// </summary>
     partial void OnArtChanged(object? value) => _ = LadenAsync();
     partial void OnBelegstatusChanged(object? value) => _ = LadenAsync();
@@ -94,11 +94,14 @@ public partial class BelegeViewModel : ObservableObject, ISeite
         DarfBearbeiten = Rechte.Darf(haupt.Daten.Benutzer.Rolle, Recht.BelegeBearbeiten);
     }
 
+    private int _ladung;
+
     [RelayCommand]
     public async Task LadenAsync()
     {
         // The id is taken before Liste.Clear, because clearing the list drops the selected row.
         var auswahl = Auswahl?.Id;
+        var ladung = ++_ladung;
         var zeilen = await Daten.BelegeAsync(new Belegfilter
         {
             Art = Art as Belegart?,
@@ -106,6 +109,7 @@ public partial class BelegeViewModel : ObservableObject, ISeite
             Jahr = Jahr as int?,
             Suchtext = string.IsNullOrWhiteSpace(Suche) ? null : Suche,
         });
+        if (ladung != _ladung) return;
         Liste.Clear();
         foreach (var z in zeilen) Liste.Add(z);
         // Selection is restored by id. If the row is not in the new result, Auswahl becomes null.
@@ -213,11 +217,16 @@ public partial class BelegeViewModel : ObservableObject, ISeite
         if (Auswahl is not { } z) return;
         if (!z.IstFestgeschrieben)
         {
+            if (_haupt.OffenerEditor(z.Id) is { IstGeaendert: true })
+            {
+                Meldung.Info("Dieser Beleg ist in einem Tab geöffnet und hat ungespeicherte Änderungen. Bitte dort speichern oder festschreiben.");
+                return;
+            }
             if (!Meldung.Frage("Nur festgeschriebene Belege können versendet werden (damit genau das archivierte Original ankommt).\n\nJetzt festschreiben und anschließend senden?"))
                 return;
-            // The boolean result of SicherAsync stops the send when fixing or reloading did not
-            // complete.
-            if (!await Meldung.SicherAsync(async () => { await Daten.FestschreibenAsync(z.Id); await LadenAsync(); }))
+            // As in FestschreibenAsync, the open tab is refreshed and the change reported. The
+            // boolean result of SicherAsync stops the send when any of this did not complete.
+            if (!await Meldung.SicherAsync(async () => { await Daten.FestschreibenAsync(z.Id); await LadenAsync(); await _haupt.BelegNeuLadenAsync(z.Id); _haupt.BelegeGeaendert(this); }))
                 return;
             // gleich nach dem Festschreiben senden lassen
             z = Liste.FirstOrDefault(x => x.Id == z.Id) ?? z;
