@@ -273,9 +273,12 @@ public partial class ExportViewModel : ObservableObject, ISeite
         };
     }
 
+    private int vorschauNummer;
+
     [RelayCommand]
     private async Task VorschauAsync()
     {
+        var nummer = ++vorschauNummer;
         // An inverted range shows a hint and keeps the previous rows and sums.
         if (Bis < Von)
         {
@@ -283,6 +286,8 @@ public partial class ExportViewModel : ObservableObject, ISeite
             return;
         }
         var vorschau = await Daten.ExportVorschauAsync(Auftrag());
+        // A preview started later, such as the second of Von and Bis, wins.
+        if (nummer != vorschauNummer) return;
         Zeilen.Clear();
         foreach (var zeile in vorschau.Zeilen)
         {
