@@ -379,7 +379,7 @@ public partial class HilfeFenster : FluentWindow
         // The flag keeps InhaltGewaehlt from calling Springen again when the selection changes. An
         // id without a list entry, such as a level-1 heading, clears the selection.
         _inhaltWirdGesetzt = true;
-        Inhalt.SelectedItem = (Inhalt.ItemsSource as IEnumerable<Inhaltseintrag>)?.FirstOrDefault(e => e.Id == abschnitt);
+        Inhalt.SelectedItem = (Inhalt.ItemsSource as IEnumerable<Inhaltseintrag>)?.FirstOrDefault(e => string.Equals(e.Id, abschnitt, StringComparison.OrdinalIgnoreCase));
         if (Inhalt.SelectedItem is not null)
         {
             Inhalt.ScrollIntoView(Inhalt.SelectedItem);
