@@ -80,9 +80,8 @@ public partial class GoBDViewModel : ObservableObject, ISeite
         if (dlg.ShowDialog() != true) return;
         await Meldung.SicherAsync(async () =>
         {
-            // Uses the same filter as the screen but a cap of 100000. The status line does not
-            // warn if that cap is reached.
-            var liste = await ua.ProtokollAsync(new Protokollfilter(VonDatum, BisDatum, Suche, 100000));
+            // Uses the same filter as the screen, without a cap, so the file holds every entry.
+            var liste = await ua.ProtokollAsync(new Protokollfilter(VonDatum, BisDatum, Suche, int.MaxValue));
             var zeilen = new StringBuilder("Id;Zeitpunkt;Benutzer;Objekt;ObjektId;Aktion;Details\r\n");
             // Rows are written in ascending Id order, whatever order the query returns.
             foreach (var p in liste.OrderBy(p => p.Id))
