@@ -171,27 +171,40 @@ public partial class BelegeViewModel : ObservableObject, ISeite
     {
         // Only drafts can be fixed. The pattern also returns when nothing is selected.
         if (Auswahl is not { IstFestgeschrieben: false } z) return;
-        // Fixing works on the stored document by id, so unsaved edits in an open tab would not be
-        // included. The user is sent to that tab instead.
-        if (_haupt.OffenerEditor(z.Id) is { IstGeaendert: true })
-        {
-            Meldung.Info("Dieser Beleg ist in einem Tab geöffnet und hat ungespeicherte Änderungen. Bitte dort speichern oder festschreiben.");
-            return;
-        }
+        if (UngespeichertImTab(z.Id)) return;
         if (!Meldung.Frage($"{ERechnung.App.Infrastruktur.Anzeige.Text(z.Art)} für {z.Kunde} jetzt festschreiben?\n\n" +
                            "Dabei wird die Belegnummer vergeben, PDF/A und E-Rechnung werden erzeugt und unveränderbar archiviert. " +
                            "Danach sind keine Änderungen mehr möglich (nur noch Storno/Korrektur)."))
             return;
         await Meldung.SicherAsync(async () =>
         {
-            // The list reloads first, then the open editor tab for this id is refreshed, and only
-            // then is the change reported.
-            var beleg = await Daten.FestschreibenAsync(z.Id);
-            await LadenAsync();
-            await _haupt.BelegNeuLadenAsync(z.Id);
-            _haupt.BelegeGeaendert(this);
+            var beleg = await FestschreibenUndAktualisierenAsync(z.Id);
             Meldung.Info($"{ERechnung.App.Infrastruktur.Anzeige.Text(beleg.Art)} {beleg.Nummer} wurde festgeschrieben und archiviert.");
         });
+    }
+
+    /// <summary>
+    /// Fixing works on the stored document by id, so unsaved edits in an open tab would not be
+    /// included. The user is sent to that tab instead.
+    /// </summary>
+    private bool UngespeichertImTab(int belegId)
+    {
+        if (_haupt.OffenerEditor(belegId) is not { IstGeaendert: true }) return false;
+        Meldung.Info("Dieser Beleg ist in einem Tab geöffnet und hat ungespeicherte Änderungen. Bitte dort speichern oder festschreiben.");
+        return true;
+    }
+
+    /// <summary>
+    /// The list reloads first, then the open editor tab for this id is refreshed, and only then is
+    /// the change reported.
+    /// </summary>
+    private async Task<Beleg> FestschreibenUndAktualisierenAsync(int belegId)
+    {
+        var beleg = await Daten.FestschreibenAsync(belegId);
+        await LadenAsync();
+        await _haupt.BelegNeuLadenAsync(belegId);
+        _haupt.BelegeGeaendert(this);
+        return beleg;
     }
 
     [RelayCommand]
@@ -217,16 +230,12 @@ public partial class BelegeViewModel : ObservableObject, ISeite
         if (Auswahl is not { } z) return;
         if (!z.IstFestgeschrieben)
         {
-            if (_haupt.OffenerEditor(z.Id) is { IstGeaendert: true })
-            {
-                Meldung.Info("Dieser Beleg ist in einem Tab geöffnet und hat ungespeicherte Änderungen. Bitte dort speichern oder festschreiben.");
-                return;
-            }
+            if (UngespeichertImTab(z.Id)) return;
             if (!Meldung.Frage("Nur festgeschriebene Belege können versendet werden (damit genau das archivierte Original ankommt).\n\nJetzt festschreiben und anschließend senden?"))
                 return;
-            // As in FestschreibenAsync, the open tab is refreshed and the change reported. The
-            // boolean result of SicherAsync stops the send when any of this did not complete.
-            if (!await Meldung.SicherAsync(async () => { await Daten.FestschreibenAsync(z.Id); await LadenAsync(); await _haupt.BelegNeuLadenAsync(z.Id); _haupt.BelegeGeaendert(this); }))
+            // The boolean result of SicherAsync stops the send when fixing or reloading did not
+            // complete.
+            if (!await Meldung.SicherAsync(() => FestschreibenUndAktualisierenAsync(z.Id)))
                 return;
             // gleich nach dem Festschreiben senden lassen
             z = Liste.FirstOrDefault(x => x.Id == z.Id) ?? z;
