@@ -27,16 +27,16 @@ public partial class ExportViewModel : ObservableObject, ISeite
     /// <summary>
     /// All data access goes through the Daten of the HauptViewModel passed to the constructor.
     /// </summary>
-    private IDatenzugriff Daten => tv.Daten;
-    private HauptViewModel tv;
+    private IDatenzugriff Daten => haupt.Daten;
+    private HauptViewModel haupt;
     public bool DarfExportieren { get; }
 
     public ExportViewModel(HauptViewModel haupt)
     {
-        tv = haupt;
+        this.haupt = haupt;
         // The permission is read once from the user's role here, because the property has only a
         // getter.
-        DarfExportieren = Rechte.Darf(tv.Daten.Benutzer.Rolle, Recht.Exportieren);
+        DarfExportieren = Rechte.Darf(haupt.Daten.Benutzer.Rolle, Recht.Exportieren);
         // The two Simba entries share Exportziel.Simba and differ only in the third argument,
         // which Auftrag passes on as SimbaAlsExtf. The first entry is the default that LadenAsync
         // picks.
@@ -200,18 +200,18 @@ public partial class ExportViewModel : ObservableObject, ISeite
     public async Task LadenAsync()
     {
         laedt = true;
-        var soll = await Daten.ExporteinstellungenAsync();
+        var einstellungen = await Daten.ExporteinstellungenAsync();
         (Exportordner, SimbaExportordner, CsvExportordner, Ordnerbezeichnung, Ablagestruktur) =
-            (soll.Exportordner, soll.SimbaExportordner, soll.CsvExportordner, soll.Ordnerbezeichnung, soll.Ablagestruktur);
+            (einstellungen.Exportordner, einstellungen.SimbaExportordner, einstellungen.CsvExportordner, einstellungen.Ordnerbezeichnung, einstellungen.Ablagestruktur);
         // The DATEV numbers in the company data are nullable and are shown as empty text when
         // missing.
         var firma = await Daten.FirmaAsync();
         (Beraternummer, Mandantennummer, WirtschaftsjahrBeginnMonat, Sachkontenlaenge, Kontenrahmen) =
             (firma.DatevBeraternummer?.ToString() ?? "", firma.DatevMandantennummer?.ToString() ?? "", firma.WirtschaftsjahrBeginnMonat, firma.Sachkontenlaenge, firma.Kontenrahmen);
         (Zeilenbildung, Buchungstext, KontierungMitliefern, ZahlungsauftragFalse) =
-            (soll.Zeilenbildung, soll.Buchungstext, soll.KontierungMitliefern, soll.ZahlungsauftragFalse);
+            (einstellungen.Zeilenbildung, einstellungen.Buchungstext, einstellungen.KontierungMitliefern, einstellungen.ZahlungsauftragFalse);
         (BelegbilderMitliefern, Stapelbezeichnung, StapelFestschreiben, Diktatkuerzel) =
-            (soll.BelegbilderMitliefern, soll.Stapelbezeichnung, soll.StapelFestschreiben, soll.Diktatkuerzel);
+            (einstellungen.BelegbilderMitliefern, einstellungen.Stapelbezeichnung, einstellungen.StapelFestschreiben, einstellungen.Diktatkuerzel);
         // These are set only when still null, so returning to the page keeps the earlier choice.
         // Setting Zeitraum runs OnZeitraumChanged and fills Von and Bis while previews are still
         // suppressed.
@@ -497,11 +497,11 @@ public partial class ExportViewModel : ObservableObject, ISeite
     [RelayCommand]
     private async Task EinstellungenSpeichernAsync()
     {
-        // Empty numbers are allowed and saved as null. Any other text must parse with Tx, so
+        // Empty numbers are allowed and saved as null. Any other text must parse with Ganzzahl, so
         // letters or a value beyond the int range, such as 99999999999, are rejected before
         // anything is saved.
-        if ((Beraternummer.Trim().Length > 0 && Tx(Beraternummer) is null)
-            || (Mandantennummer.Trim().Length > 0 && Tx(Mandantennummer) is null))
+        if ((Beraternummer.Trim().Length > 0 && Ganzzahl(Beraternummer) is null)
+            || (Mandantennummer.Trim().Length > 0 && Ganzzahl(Mandantennummer) is null))
         {
             Meldung.Info("Berater- und Mandantennummer bitte nur mit Ziffern eingeben (oder leer lassen).");
             return;
@@ -512,7 +512,7 @@ public partial class ExportViewModel : ObservableObject, ISeite
         {
             await Daten.ExporteinstellungenSpeichernAsync(AktuelleEinstellungen());
             await Daten.DatevKennungenSpeichernAsync(new DatevKennungen(
-                Tx(Beraternummer), Tx(Mandantennummer),
+                Ganzzahl(Beraternummer), Ganzzahl(Mandantennummer),
                 WirtschaftsjahrBeginnMonat, Sachkontenlaenge, Kontenrahmen));
         }))
         {
@@ -524,7 +524,7 @@ public partial class ExportViewModel : ObservableObject, ISeite
     /// <summary>
     /// Trims, then parses: " 123 " gives 123, while "" or "12a" gives null.
     /// </summary>
-    internal static int? Tx(string s) => int.TryParse(s.Trim(), out var t) ? t : null;
+    internal static int? Ganzzahl(string s) => int.TryParse(s.Trim(), out var t) ? t : null;
 
     /// <summary>
     /// Whitespace-only or null gives null, so it is stored as unset; " a " becomes "a".
