@@ -24,12 +24,12 @@ public partial class GoBDViewModel : ObservableObject, ISeite
     /// <summary>
     /// Single data-access dependency used by every query, check and export on this page.
     /// </summary>
-    private readonly IDatenzugriff ua;
+    private readonly IDatenzugriff _daten;
     public ObservableCollection<Protokolleintrag> Protokoll { get; } = new();
 
     public GoBDViewModel(IDatenzugriff daten)
     {
-        ua = daten;
+        _daten = daten;
         // Writes the backing fields directly, so the default range of 1 January of the current
         // year to today is set without change notifications during construction.
         _von = new DateTime(DateTime.Today.Year, 1, 1); // aktuelles Jahr
@@ -57,7 +57,7 @@ public partial class GoBDViewModel : ObservableObject, ISeite
     public async Task LadenAsync()
     {
         // The last argument caps the result at 5000 rows for the on-screen list.
-        var liste = await ua.ProtokollAsync(new Protokollfilter(VonDatum, BisDatum, Suche, 5000));
+        var liste = await _daten.ProtokollAsync(new Protokollfilter(VonDatum, BisDatum, Suche, 5000));
         Protokoll.Clear();
         foreach (var p in liste) Protokoll.Add(p);
         // Reaching exactly the cap is treated as a sign that entries were cut off, so the user is
@@ -81,7 +81,7 @@ public partial class GoBDViewModel : ObservableObject, ISeite
         await Meldung.SicherAsync(async () =>
         {
             // Uses the same filter as the screen, without a cap, so the file holds every entry.
-            var liste = await ua.ProtokollAsync(new Protokollfilter(VonDatum, BisDatum, Suche, int.MaxValue));
+            var liste = await _daten.ProtokollAsync(new Protokollfilter(VonDatum, BisDatum, Suche, int.MaxValue));
             var zeilen = new StringBuilder("Id;Zeitpunkt;Benutzer;Objekt;ObjektId;Aktion;Details\r\n");
             // Rows are written in ascending Id order, whatever order the query returns.
             foreach (var p in liste.OrderBy(p => p.Id))
@@ -102,7 +102,7 @@ public partial class GoBDViewModel : ObservableObject, ISeite
         {
             await Meldung.SicherAsync(async () =>
             {
-                var erg = await ua.ArchivPruefenAsync();
+                var erg = await _daten.ArchivPruefenAsync();
                 // When problems are found, only the first 50 are listed, followed by a restore
                 // hint.
                 Archivergebnis = erg.InOrdnung
@@ -136,7 +136,7 @@ public partial class GoBDViewModel : ObservableObject, ISeite
         {
             await Meldung.SicherAsync(async () =>
             {
-                var zip = await ua.PrueferexportAsync(von, bis, MitArchiv);
+                var zip = await _daten.PrueferexportAsync(von, bis, MitArchiv);
                 await File.WriteAllBytesAsync(dlg.FileName, zip);
                 // Size in megabytes with one decimal: for example, 5,242,880 bytes gives 5.0 MB.
                 Status = $"Datenexport erstellt ({zip.Length / 1024.0 / 1024.0:N1} MB): {dlg.FileName}";
