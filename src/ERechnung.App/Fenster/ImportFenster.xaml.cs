@@ -156,25 +156,25 @@ public partial class ImportFenster : FluentWindow
             Kopfzeile.IsChecked = erkannt;
         }
         var mitKopf = Kopfzeile.IsChecked == true;
-        var eigentlich = Csv.Lesen(_inhalt, separator, false);
+        var roh = Csv.Lesen(_inhalt, separator, false);
         _datei = Csv.Lesen(_inhalt, separator, mitKopf, _abZeile);
         // The header is the last raw row before the start row. For example, with start row 4 and
         // raw rows 1 to 3 present, the header is row 3. It is null when there is no header, and
         // the preview uses it to show that row in bold.
-        _kopfNummer = mitKopf ? eigentlich.Zeilen.LastOrDefault(z => z.Nummer < _abZeile)?.Nummer : null;
+        _kopfNummer = mitKopf ? roh.Zeilen.LastOrDefault(z => z.Nummer < _abZeile)?.Nummer : null;
         _korrekturen.Clear();
         _auslassen.Clear();
 
         // Only the first 30 raw rows are offered. If the current start lies further down, for
         // example row 45, a bare "Zeile 45" entry is appended so that SelectedValue can still
         // match an item.
-        var eigentlicheStarts = eigentlich.Zeilen.Take(30).Select(z =>
+        var startwahl = roh.Zeilen.Take(30).Select(z =>
             new Auswahlwert(z.Nummer, $"Zeile {z.Nummer}:  {Kurz(z.Werte)}")).ToList();
-        if (eigentlicheStarts.All(a => (int)a.Wert != _abZeile)) eigentlicheStarts.Add(new Auswahlwert(_abZeile, $"Zeile {_abZeile}"));
+        if (startwahl.All(a => (int)a.Wert != _abZeile)) startwahl.Add(new Auswahlwert(_abZeile, $"Zeile {_abZeile}"));
         // This guards the programmatic refill so that StartzeileGeaendert does not call Einlesen
         // again.
         _startWirdGesetzt = true;
-        Startzeile.ItemsSource = eigentlicheStarts;
+        Startzeile.ItemsSource = startwahl;
         Startzeile.SelectedValue = _abZeile;
         _startWirdGesetzt = false;
 
@@ -185,7 +185,7 @@ public partial class ImportFenster : FluentWindow
         Vorschau.Columns.Clear();
         Vorschau.Columns.Add(new DataGridTextColumn { Header = "Zeile", Binding = new Binding("Nummer"), Width = 56 });
         // The preview gets as many columns as the wider of the two parses found.
-        for (var i = 0; i < Math.Max(_datei.Spalten.Count, eigentlich.Spalten.Count); i++)
+        for (var i = 0; i < Math.Max(_datei.Spalten.Count, roh.Spalten.Count); i++)
             Vorschau.Columns.Add(new DataGridTextColumn
             {
                 Header = Spaltenkopf(i).Replace("_", "__"),
@@ -194,7 +194,7 @@ public partial class ImportFenster : FluentWindow
         // Clearing first makes the grid generate its rows anew, so VorschauZeileGeladen restyles
         // them for the new start and header row.
         Vorschau.ItemsSource = null;
-        Vorschau.ItemsSource = eigentlich.Zeilen.Take(50).ToList();
+        Vorschau.ItemsSource = roh.Zeilen.Take(50).ToList();
 
         // The first entry, with a null field, means the column is not imported. Mandatory fields
         // carry a trailing asterisk.
@@ -204,8 +204,8 @@ public partial class ImportFenster : FluentWindow
         _spaltenfeld = new string[_datei.Spalten.Count];
         // The automatic mapping works only from header names; without a header it gets an empty
         // list and maps nothing. It yields (field, column index) pairs.
-        var daten = Stammdatenimport.AutomatischZuordnen(_ziel, mitKopf ? _datei.Spalten : Array.Empty<string>());
-        foreach (var (feld, index) in daten) _spaltenfeld[index] = feld;
+        var automatisch = Stammdatenimport.AutomatischZuordnen(_ziel, mitKopf ? _datei.Spalten : Array.Empty<string>());
+        foreach (var (feld, index) in automatisch) _spaltenfeld[index] = feld;
 
         ZuordnungAufbauen();
         Anzeigen();
@@ -431,8 +431,8 @@ public partial class ImportFenster : FluentWindow
     {
         // The checkbox is bound one way, so the click only updates _auslassen; the re-check then
         // supplies the box state.
-        if (_ausgefuehrt || sender is not System.Windows.Controls.CheckBox feld || feld.DataContext is not Ergebniszeile zeile) return;
-        if (feld.IsChecked == true) _auslassen.Add(zeile.Zeile); else _auslassen.Remove(zeile.Zeile);
+        if (_ausgefuehrt || sender is not System.Windows.Controls.CheckBox box || box.DataContext is not Ergebniszeile zeile) return;
+        if (box.IsChecked == true) _auslassen.Add(zeile.Zeile); else _auslassen.Remove(zeile.Zeile);
         await Meldung.SicherAsync(PruefenAsync);
     }
 
@@ -454,7 +454,7 @@ public partial class ImportFenster : FluentWindow
     {
         if (e.OriginalSource is not System.Windows.DependencyObject ziel) return;
         var zeile = System.Windows.Controls.ItemsControl.ContainerFromElement(Ergebnis, ziel) as DataGridRow;
-        if (zeile?.Item is Ergebniszeile zez) ZeileBearbeiten(zez);
+        if (zeile?.Item is Ergebniszeile ergebnis) ZeileBearbeiten(ergebnis);
     }
 
     /// <summary>
