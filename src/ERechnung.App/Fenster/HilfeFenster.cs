@@ -134,26 +134,26 @@ public partial class HilfeFenster : FluentWindow
         {
             // Unknown block kinds and images that yield nothing come back null and are left out;
             // headings always produce a block.
-            var block2 = Erzeugen(block);
-            if (block2 is null)
+            var darstellung = Erzeugen(block);
+            if (darstellung is null)
             {
                 continue;
             }
-            dokument.Blocks.Add(block2);
+            dokument.Blocks.Add(darstellung);
 
-            // Die Stichworte, über die es hinführt.
-            if (block is Hilfeueberschrift st)
+            // Überschriften mit Kennung werden Sprungmarken.
+            if (block is Hilfeueberschrift ueberschrift)
             {
                 // Only headings with a non-empty id become jump targets. Levels 1 and 4+ can be
                 // jumped to but get no list entry; a level-3 entry is indented 16 units under its
                 // level-2 parent.
-                if (st.Id is { Length: > 0 })
+                if (ueberschrift.Id is { Length: > 0 })
                 {
-                    _marken.TryAdd(st.Id, block2);
-                    if (st.Ebene is 2 or 3)
+                    _marken.TryAdd(ueberschrift.Id, darstellung);
+                    if (ueberschrift.Ebene is 2 or 3)
                     {
-                        inhalt.Add(new Inhaltseintrag(st.Text, st.Id,
-                            new Thickness(st.Ebene == 3 ? 16 : 0, 2, 0, 2)));
+                        inhalt.Add(new Inhaltseintrag(ueberschrift.Text, ueberschrift.Id,
+                            new Thickness(ueberschrift.Ebene == 3 ? 16 : 0, 2, 0, 2)));
                     }
                 }
             }
@@ -177,7 +177,7 @@ public partial class HilfeFenster : FluentWindow
                 // Font size by level is 1→26, 2→21, 3→17, else 15. Levels up to 2 are SemiBold,
                 // deeper ones Bold, and only level 2 gets the extra top margin and a bottom rule.
                 // The text is one plain Run, so headings carry no inline styling.
-                var überschrift = new Paragraph(new Run(u.Text))
+                return new Paragraph(new Run(u.Text))
                 {
                     FontSize = u.Ebene switch { 1 => 26, 2 => 21, 3 => 17, _ => 15 },
                     FontWeight = u.Ebene <= 2 ? FontWeights.SemiBold : FontWeights.Bold,
@@ -186,7 +186,6 @@ public partial class HilfeFenster : FluentWindow
                     BorderThickness = u.Ebene == 2 ? new Thickness(0, 0, 0, 1) : new Thickness(0),
                     Padding = new Thickness(0, 0, 0, u.Ebene == 2 ? 4 : 0),
                 };
-                return überschrift;
 
             case Hilfeabsatz a:
                 var absatz = Absatz(a.Teile);
@@ -236,7 +235,7 @@ public partial class HilfeFenster : FluentWindow
                 var gruppe = new TableRowGroup();
                 foreach (var zeile in t.Zeilen)
                 {
-                    var zeile2 = new TableRow();
+                    var reihe = new TableRow();
                     foreach (var zelle in zeile)
                     {
                         var absatzZelle = Absatz(zelle.Teile);
@@ -245,7 +244,7 @@ public partial class HilfeFenster : FluentWindow
                         {
                             absatzZelle.FontWeight = FontWeights.SemiBold;
                         }
-                        zeile2.Cells.Add(new TableCell(absatzZelle)
+                        reihe.Cells.Add(new TableCell(absatzZelle)
                         {
                             Padding = new Thickness(8, 4, 8, 4),
                             BorderBrush = Rand,
@@ -253,7 +252,7 @@ public partial class HilfeFenster : FluentWindow
                             Background = zelle.Kopf ? Flaeche : null,
                         });
                     }
-                    gruppe.Rows.Add(zeile2);
+                    gruppe.Rows.Add(reihe);
                 }
                 tabelle.RowGroups.Add(gruppe);
                 return tabelle;
@@ -424,7 +423,7 @@ public partial class HilfeFenster : FluentWindow
     /// Collects every Paragraph in document order, descending into Sections (lists) and table
     /// cells, so hits come out in reading order. Image containers contribute nothing.
     /// </summary>
-    private void Absaetzesammeln(BlockCollection bloecke)
+    private void AbsaetzeSammeln(BlockCollection bloecke)
     {
         foreach (var block in bloecke)
         {
@@ -437,7 +436,7 @@ public partial class HilfeFenster : FluentWindow
                     _absaetze.Add((a, text.ToString(), laeufe));
                     break;
                 case Section s:
-                    Absaetzesammeln(s.Blocks);
+                    AbsaetzeSammeln(s.Blocks);
                     break;
                 case Table t:
                     foreach (var gruppe in t.RowGroups)
@@ -446,7 +445,7 @@ public partial class HilfeFenster : FluentWindow
                         {
                             foreach (var zelle in zeile.Cells)
                             {
-                                Absaetzesammeln(zelle.Blocks);
+                                AbsaetzeSammeln(zelle.Blocks);
                             }
                         }
                     }
@@ -530,7 +529,7 @@ public partial class HilfeFenster : FluentWindow
             return;
         }
         _absaetze.Clear();
-        Absaetzesammeln(Anzeige.Document.Blocks);
+        AbsaetzeSammeln(Anzeige.Document.Blocks);
         foreach (var (absatz, text, laeufe) in _absaetze)
         {
             // Stelle needs at least one run, so paragraphs without text are skipped.
